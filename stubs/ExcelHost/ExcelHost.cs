@@ -22,7 +22,7 @@ namespace ExcelHost
             Type type = Assembly.Load("ExcelRTD").GetTypes()
                 .First(t => t.GetCustomAttributes<ProgIdAttribute>().Any(p => p.Value == progId));
             s_server = (IRtdServer)Activator.CreateInstance(type);
-            IntPtr handle = s_loop.Handle;
+            IntPtr handle = s_loop.Handle; // lets the other thread post to the loop
             int started = s_server.ServerStart(new ExcelHost());
             Console.WriteLine("ServerStart: " + started);
             if (started != 1)

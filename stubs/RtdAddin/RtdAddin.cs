@@ -26,13 +26,13 @@ namespace RtdAddin
             host.AddServiceEndpoint(typeof(IRTDMethods), new NetNamedPipeBinding(NetNamedPipeSecurityMode.None), "net.pipe://localhost/GTOClient");
             host.Open();
             string line;
-            while ((line = Console.ReadLine()) != null)
+            while ((line = Console.ReadLine()?.Trim()) != null)
             {
-                int last = line.Trim().LastIndexOf(' ');
-                string text = line.Trim().Substring(last + 1);
+                int last = line.LastIndexOf(' ');
+                string text = line.Substring(last + 1);
                 double number;
                 if (last > 0)
-                    addin.SetValue(line.Trim().Remove(last).Trim(),
+                    addin.SetValue(line.Remove(last).TrimEnd(),
                         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number) ? (object)number : text);
             }
             host.Close();
