@@ -64,13 +64,13 @@ namespace ExcelRTD
                 m_FormsTimer = new System.Windows.Forms.Timer();
                 m_FormsTimer.Tick += FormsTimerTick;              
                 m_FormsTimer.Interval = 2000;
-                m_FormsTimer.Start();
 
                 //Create the session identifier, and register the client
                 m_SessionId = Guid.NewGuid();
                 // The session id is sent with every topic registration and with ServerTerminate,
                 // so it has to be set before any topic is connected.
                 m_RTDMethods.RegisterSession(m_SessionId);
+                m_FormsTimer.Start();
 
                 //Heartbeat to 1 indicates connected
                 Interlocked.CompareExchange(ref m_HeartBeat, 1, 0);
@@ -96,10 +96,17 @@ namespace ExcelRTD
             //Notify Excel, which will call the RefreshData function
             m_callback.UpdateNotify();
             // The interval comes from the add-in on every tick, in seconds; a return of 3 gives
-            // 3000 ms. A zero or negative result makes the setter throw, and the timer then stays
-            // stopped.
-            m_FormsTimer.Interval = m_RTDMethods.GetRefreshInterval() * 1000;
-            m_FormsTimer.Start();
+            // 3000 ms. A lost pipe, or a zero or negative result that the setter refuses, leaves
+            // the timer stopped and clears the heartbeat, so Excel ends the server.
+            try
+            {
+                m_FormsTimer.Interval = m_RTDMethods.GetRefreshInterval() * 1000;
+                m_FormsTimer.Start();
+            }
+            catch
+            {
+                Interlocked.CompareExchange(ref m_HeartBeat, 0, 1);
+            }
         }
         /// <summary>
         /// ConnectData gets called when a new topic is requested.
@@ -265,6 +272,7 @@ namespace ExcelRTD
                 Interlocked.CompareExchange(ref m_HeartBeat, 0, 1);
                 m_FormsTimer.Stop();
             }
+            m_FormsTimer.Dispose();
         }
     }
 }

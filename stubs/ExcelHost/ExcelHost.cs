@@ -14,7 +14,6 @@ namespace ExcelHost
     {
         static readonly Control s_loop = new Control();
         static IRtdServer s_server;
-        static bool s_ended;
 
         static int Main(string[] args)
         {
@@ -34,16 +33,7 @@ namespace ExcelHost
                     s_loop.Invoke(new Action(() => Run(line)));
                 s_loop.Invoke(new Action(End));
             }) { IsBackground = true }.Start();
-            // an exception that escapes the server's timer is shown, and the loop goes on
-            while (!s_ended)
-                try
-                {
-                    Application.Run();
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine(ex.Message);
-                }
+            Application.Run();
             return 0;
         }
 
@@ -79,7 +69,6 @@ namespace ExcelHost
         static void End()
         {
             s_server.ServerTerminate();
-            s_ended = true;
             Application.Exit();
         }
 
