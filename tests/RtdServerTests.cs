@@ -41,12 +41,22 @@ public class RtdServerTests : IRTDUpdateEvent, IDisposable
         return m_server.RefreshData(ref m_topicCount);
     }
 
+    private bool Notified()
+    {
+        m_notified = false;
+        for (DateTime end = DateTime.Now.AddSeconds(4); !m_notified && DateTime.Now < end; )
+            Application.DoEvents();
+        return m_notified;
+    }
+
     [Fact]
-    public void StartedSessionBeatsOnlyWithTheAddin()
+    public void StartedSessionBeatsAndTicksOnlyWithTheAddin()
     {
         Assert.Equal(1, m_server.Heartbeat());
+        m_server.ServerTerminate();
         m_host.Close();
         Assert.Equal(0, new RtdServer().ServerStart(this));
+        Assert.False(Notified());
     }
 
     [Fact]
@@ -80,11 +90,12 @@ public class RtdServerTests : IRTDUpdateEvent, IDisposable
     }
 
     [Fact]
-    public void TimerTickNotifiesExcel()
+    public void TimerTickNotifiesExcelTillTheAddinIsLost()
     {
-        for (DateTime end = DateTime.Now.AddSeconds(10); !m_notified && DateTime.Now < end; )
-            Application.DoEvents();
-        Assert.True(m_notified);
+        Assert.True(Notified());
+        m_host.Close();
+        Assert.True(Notified());
+        Assert.Equal(0, m_server.Heartbeat());
     }
 
     [Fact]
