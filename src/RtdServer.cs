@@ -24,18 +24,14 @@ namespace ExcelRTD
         /// </summary>
         private void StartServer()
         {
-            NetNamedPipeBinding binding;
-            EndpointAddress endpoint;
-
             // No transport security is used, so the add-in endpoint has to be configured with the
             // same mode or the channel will fail.
-            NetNamedPipeBinding networkPipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+            NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
             // This raises the largest message the pipe will accept to 655360 bytes, so a large
             // GetUpdates result can still be received.
-            networkPipeBinding.MaxReceivedMessageSize = 655360;
-            binding = networkPipeBinding;
+            binding.MaxReceivedMessageSize = 655360;
 
-            endpoint = new EndpointAddress("net.pipe://localhost/GTOClient");
+            EndpointAddress endpoint = new EndpointAddress("net.pipe://localhost/GTOClient");
             // CreateChannel does not connect yet; pipe errors only appear on the first call, which
             // in ServerStart is RegisterSession.
             m_RTDMethods = ChannelFactory<IRTDMethods>.CreateChannel(binding, endpoint);
