@@ -179,9 +179,7 @@ namespace ExcelRTD
                 // The results are copied into a local dictionary so that the same set of keys is
                 // used both for the count and for filling the array.
                 Dictionary<int, object> updates = new Dictionary<int, object>();
-                IDictionary<int, object> results;
-
-                results = m_RTDMethods.GetUpdates();
+                IDictionary<int, object> results = m_RTDMethods.GetUpdates();
                 foreach (int currentTopic in results.Keys)
                 {
                     updates[currentTopic] = results[currentTopic];
